@@ -141,7 +141,8 @@ public class BasicTenantProvider : IProvisioningProvider
     {
         try
         {
-            var config = JsonSerializer.Deserialize<BasicTenantConfig>(configJson);
+            var options = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
+            var config = JsonSerializer.Deserialize<BasicTenantConfig>(configJson, options);
             var isValid = config is not null &&
                           !string.IsNullOrEmpty(config.UserId) &&
                           !string.IsNullOrEmpty(config.Subdomain);

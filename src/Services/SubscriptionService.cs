@@ -13,17 +13,20 @@ public class SubscriptionService : ISubscriptionService
 {
     private readonly ISubscriptionRepository _subscriptionRepository;
     private readonly IServiceRepository _serviceRepository;
+    private readonly IInvoiceRepository _invoiceRepository;
     private readonly IProvisioningService _provisioningService;
     private readonly ILogger<SubscriptionService> _logger;
 
     public SubscriptionService(
         ISubscriptionRepository subscriptionRepository,
         IServiceRepository serviceRepository,
+        IInvoiceRepository invoiceRepository,
         IProvisioningService provisioningService,
         ILogger<SubscriptionService> logger)
     {
         _subscriptionRepository = subscriptionRepository;
         _serviceRepository = serviceRepository;
+        _invoiceRepository = invoiceRepository;
         _provisioningService = provisioningService;
         _logger = logger;
     }
@@ -46,9 +49,9 @@ public class SubscriptionService : ISubscriptionService
             return CreateSubscriptionResult.Failure("Service is not currently available");
         }
 
-        // Parsing ignores case, so "monthly" and "Monthly" both work. Any defined enum name or
-        // numeric string is accepted.
-        if (!Enum.TryParse<BillingCycle>(billingCycle, true, out var cycle))
+        // Parsing ignores case, so "monthly" and "Monthly" both work. Only defined enum names or
+        // their numbers are accepted.
+        if (!Enum.TryParse<BillingCycle>(billingCycle, true, out var cycle) || !Enum.IsDefined(cycle))
         {
             return CreateSubscriptionResult.Failure("Invalid billing cycle");
         }
@@ -215,10 +218,31 @@ public class SubscriptionService : ISubscriptionService
         _logger.LogInformation("Cancelled subscription {SubscriptionId}", id);
     }
 
+    /// <summary>
+    /// Moves the next billing date of the invoice's subscription on by one billing cycle from now.
+    /// </summary>
     public async Task RenewSubscriptionAsync(Guid invoiceId, CancellationToken cancellationToken = default)
     {
         _logger.LogInformation("Renewal requested for invoice {InvoiceId}", invoiceId);
-        await Task.CompletedTask;
+        var invoice = await _invoiceRepository.GetByIdAsync(invoiceId, cancellationToken);
+        if (invoice == null)
+        {
+            throw new InvalidOperationException("Invoice not found");
+        }
+
+        if (invoice.SubscriptionId.HasValue)
+        {
+            var subscription = await _subscriptionRepository.GetByIdAsync(invoice.SubscriptionId.Value, cancellationToken);
+            if (subscription != null)
+            {
+                subscription.NextBillingDate = CalculateNextBillingDate(subscription.BillingCycle);
+                await _subscriptionRepository.UpdateAsync(subscription, cancellationToken);
+
+                _logger.LogInformation(
+                    "Renewed subscription {SubscriptionId} until {NextBillingDate}",
+                    subscription.Id, subscription.NextBillingDate);
+            }
+        }
     }
 
     /// <summary>

@@ -1,0 +1,9 @@
+namespace CalroDor.Services.Core.Enums;
+
+/// <summary>
+/// What an invoice is raised for
+/// </summary>
+public enum InvoiceType
+{
+    SubscriptionPayment
+}

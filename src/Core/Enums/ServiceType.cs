@@ -1,0 +1,10 @@
+namespace CalroDor.Services.Core.Enums;
+
+/// <summary>
+/// Kind of catalogue service
+/// </summary>
+public enum ServiceType
+{
+    BasicWebHosting,
+    Other
+}
