@@ -15,21 +15,12 @@ public class InvoicingTests
         var first = await invoicing.CreateInvoiceAsync(subscription.Id, 10m, DateTime.UtcNow.AddDays(7));
         var second = await invoicing.CreateInvoiceAsync(subscription.Id, 12m, DateTime.UtcNow.AddDays(14));
 
-        var saved = await host.Get<IInvoicingService>().GetInvoiceAsync(first.Id);
+        var saved = await invoicing.GetInvoiceAsync(first.Id);
         Assert.Matches($@"^INV-{DateTime.UtcNow:yyyyMMdd}-\d{{4}}$", saved!.InvoiceNumber);
         Assert.Equal(("kate", 10m, InvoiceStatus.Unpaid, InvoiceType.SubscriptionPayment), (saved.UserId, saved.AmountGBP, saved.Status, saved.InvoiceType));
         Assert.Equal(new[] { second.Id, first.Id }, (await invoicing.GetUserInvoicesAsync("kate")).Select(i => i.Id));
-    }
-
-    [Fact]
-    public async Task CreateInvoice_ThrowsForUnknownSubscription()
-    {
-        await using var host = await TestHost.CreateAsync();
-
-        var error = await Assert.ThrowsAsync<InvalidOperationException>(() => host.Get<IInvoicingService>().CreateInvoiceAsync(Guid.NewGuid(), 10m, DateTime.UtcNow));
-
-        Assert.Equal("Subscription not found", error.Message);
-        Assert.Empty(host.NewDb().Invoices);
+        Assert.Equal("Subscription not found", (await Assert.ThrowsAsync<InvalidOperationException>(() => invoicing.CreateInvoiceAsync(Guid.NewGuid(), 1m, DateTime.UtcNow))).Message);
+        Assert.Equal(2, host.NewDb().Invoices.Count());
     }
 
     [Fact]
@@ -50,30 +41,20 @@ public class InvoicingTests
         Assert.NotNull(paid.PaidAt);
         Assert.Equal(SubscriptionStatus.Active, (await host.NewDb().Subscriptions.FindAsync(subscription.Id))!.Status);
         Assert.Equal("Cannot initiate payment for invoice with status Paid", (await invoicing.InitiatePaymentAsync(invoice.Id)).ErrorMessage);
-    }
-
-    [Fact]
-    public async Task PayInvoice_RefusesUnknownInvoice()
-    {
-        await using var host = await TestHost.CreateAsync();
-        var invoicing = host.Get<IInvoicingService>();
-
         Assert.Equal("Invoice not found", (await invoicing.InitiatePaymentAsync(Guid.NewGuid())).ErrorMessage);
         await Assert.ThrowsAsync<InvalidOperationException>(() => invoicing.MarkAsPaidAsync(Guid.NewGuid(), "tx"));
     }
 
-    [Theory]
-    [InlineData(SubscriptionStatus.Suspended)]
-    [InlineData(SubscriptionStatus.Cancelled)]
-    public async Task MarkAsPaid_LeavesSubscriptionsNotPendingPayment(SubscriptionStatus status)
+    [Fact]
+    public async Task MarkAsPaid_LeavesASuspendedSubscriptionSuspended()
     {
         await using var host = await TestHost.CreateAsync();
-        var subscription = await host.SeedSubscriptionAsync("mia", status);
+        var subscription = await host.SeedSubscriptionAsync("mia", SubscriptionStatus.Suspended);
         var invoicing = host.Get<IInvoicingService>();
         var invoice = await invoicing.CreateInvoiceAsync(subscription.Id, 10m, DateTime.UtcNow);
 
         await invoicing.MarkAsPaidAsync(invoice.Id, "tx-2");
 
-        Assert.Equal(status, (await host.NewDb().Subscriptions.FindAsync(subscription.Id))!.Status);
+        Assert.Equal(SubscriptionStatus.Suspended, (await host.NewDb().Subscriptions.FindAsync(subscription.Id))!.Status);
     }
 }

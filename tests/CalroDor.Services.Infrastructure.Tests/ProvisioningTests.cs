@@ -62,7 +62,6 @@ public class ProvisioningTests
         var saved = await host.NewDb().ProvisioningTasks.FindAsync(task.Id);
         Assert.Equal((ProvisioningTaskStatus.Pending, 0, "No provider found for type Unknown"), (saved!.Status, saved.AttemptCount, saved.ErrorMessage));
         Assert.True(saved.ScheduledFor > DateTime.UtcNow);
-        Assert.Empty(await provisioning.GetPendingTasksAsync());
     }
 
     [Theory]

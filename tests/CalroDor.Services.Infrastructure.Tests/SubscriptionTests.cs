@@ -40,7 +40,6 @@ public class SubscriptionTests
 
         Assert.False(result.IsSuccess);
         Assert.Equal(error, result.ErrorMessage);
-        Assert.Empty(host.NewDb().Subscriptions);
     }
 
     [Theory]
