@@ -32,9 +32,9 @@ public class SubscriptionService : ISubscriptionService
     }
 
     /// <summary>
-    /// Returns a failure result for an unknown or inactive service, an unparsable billing cycle, or
-    /// an existing Active or PendingPayment subscription to the same service. Suspended or
-    /// cancelled ones do not block a new one.
+    /// Returns a failure result for an unknown or inactive service, an unparsable or undefined
+    /// billing cycle, or an existing Active or PendingPayment subscription to the same service.
+    /// Suspended or cancelled ones do not block a new one.
     /// </summary>
     public async Task<CreateSubscriptionResult> CreateSubscriptionAsync(string userId, Guid serviceId, string billingCycle, string? subdomain = null, CancellationToken cancellationToken = default)
     {
