@@ -16,8 +16,6 @@ public class ServiceRepository : IServiceRepository
 
     public async Task<Service?> GetByIdAsync(Guid id, CancellationToken cancellationToken = default)
     {
-        return await _context.Services
-            .Include(s => s.Category)
-            .FirstOrDefaultAsync(s => s.Id == id, cancellationToken);
+        return await _context.Services.FirstOrDefaultAsync(s => s.Id == id, cancellationToken);
     }
 }
