@@ -15,6 +15,8 @@ public class BasicTenantProvider : IProvisioningProvider
     private readonly ISubscriptionRepository _subscriptionRepository;
     private readonly ILogger<BasicTenantProvider> _logger;
 
+    private static readonly JsonSerializerOptions ConfigJsonOptions = new() { PropertyNameCaseInsensitive = true };
+
     public BasicTenantProvider(
         IHttpClientFactory httpClientFactory,
         IConfiguration configuration,
@@ -38,8 +40,7 @@ public class BasicTenantProvider : IProvisioningProvider
         try
         {
             // Deserialize the provider configuration
-            var options = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
-            var config = JsonSerializer.Deserialize<BasicTenantConfig>(task.ProviderConfigJson, options);
+            var config = JsonSerializer.Deserialize<BasicTenantConfig>(task.ProviderConfigJson, ConfigJsonOptions);
 
             if (config is null || string.IsNullOrEmpty(config.Subdomain) || string.IsNullOrEmpty(config.UserId))
             {
@@ -141,8 +142,7 @@ public class BasicTenantProvider : IProvisioningProvider
     {
         try
         {
-            var options = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
-            var config = JsonSerializer.Deserialize<BasicTenantConfig>(configJson, options);
+            var config = JsonSerializer.Deserialize<BasicTenantConfig>(configJson, ConfigJsonOptions);
             var isValid = config is not null &&
                           !string.IsNullOrEmpty(config.UserId) &&
                           !string.IsNullOrEmpty(config.Subdomain);
