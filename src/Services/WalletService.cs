@@ -177,14 +177,8 @@ public class WalletService : IWalletService
             _logger.LogError(ex, "Failed to generate deposit address from SilverDotPay");
         }
 
-        // Fallback: generate a placeholder address
-        var placeholderAddress = GeneratePlaceholderAddress(crypto);
-        
-        var fallbackBalance = await GetOrCreateBalanceAsync(userId, crypto, cancellationToken);
-        fallbackBalance.ReceiveAddress = placeholderAddress;
-        await _dbContext.SaveChangesAsync(cancellationToken);
-
-        return placeholderAddress;
+        // No address that coins could be lost to: only SilverDotPay's is stored and shown
+        throw new InvalidOperationException($"SilverDotPay did not provide a {crypto} deposit address");
     }
 
     private static string GeneratePlaceholderAddress(Cryptocurrency crypto)
@@ -234,7 +228,16 @@ public class WalletService : IWalletService
             return new SendResult { IsSuccess = false, ErrorMessage = "Wallet not found" };
         }
 
-        long amountSatoshi = ToSatoshi(amount, crypto);
+        long amountSatoshi;
+        try
+        {
+            amountSatoshi = ToSatoshi(amount, crypto);
+        }
+        catch (OverflowException)
+        {
+            // More than a balance can hold
+            return new SendResult { IsSuccess = false, ErrorMessage = "Insufficient balance" };
+        }
         if (balance.BalanceSatoshi < amountSatoshi)
         {
             return new SendResult { IsSuccess = false, ErrorMessage = "Insufficient balance" };
@@ -272,7 +275,15 @@ public class WalletService : IWalletService
 
                     // Update local balance cache
                     balance.BalanceSatoshi -= amountSatoshi;
-                    await _dbContext.SaveChangesAsync(cancellationToken);
+                    try
+                    {
+                        await _dbContext.SaveChangesAsync(cancellationToken);
+                    }
+                    catch (Exception ex)
+                    {
+                        // The coins are sent: report it, and leave the record and balance to the next sync
+                        _logger.LogError(ex, "Sent tx {TxHash} but failed to record it locally", result.TransactionHash);
+                    }
 
                     _logger.LogInformation("Sent {Amount} {Crypto} tx {TxHash}", amount, crypto, result.TransactionHash);
 
@@ -466,18 +477,20 @@ public class WalletService : IWalletService
                         var existing = await _dbContext.WalletTransactions
                             .FirstOrDefaultAsync(t => t.TransactionHash == tx.TransactionHash, cancellationToken);
 
-                        if (existing == null && Enum.TryParse<Cryptocurrency>(tx.Cryptocurrency, out var crypto))
+                        if (existing == null && Enum.TryParse<Cryptocurrency>(tx.Cryptocurrency, out var crypto) &&
+                            Enum.TryParse<TransactionType>(tx.TransactionType, out var transactionType) &&
+                            Enum.TryParse<TransactionStatus>(tx.Status, out var status))
                         {
                             var newTx = new WalletTransaction
                             {
                                 UserId = userId,
                                 Cryptocurrency = crypto,
-                                TransactionType = Enum.Parse<TransactionType>(tx.TransactionType),
+                                TransactionType = transactionType,
                                 AmountSatoshi = tx.AmountSatoshi,
                                 TransactionHash = tx.TransactionHash,
                                 FromAddress = tx.FromAddress,
                                 ToAddress = tx.ToAddress,
-                                Status = Enum.Parse<TransactionStatus>(tx.Status),
+                                Status = status,
                                 Confirmations = tx.Confirmations,
                                 CreatedAt = tx.CreatedAt
                             };
@@ -490,9 +503,16 @@ public class WalletService : IWalletService
                                 balance.BalanceSatoshi += newTx.AmountSatoshi;
                             }
                         }
-                        else if (existing != null)
+                        else if (existing != null && Enum.TryParse<TransactionStatus>(tx.Status, out var newStatus))
                         {
-                            existing.Status = Enum.Parse<TransactionStatus>(tx.Status);
+                            // A receipt confirmed since the last sync is credited now
+                            if (existing.TransactionType == TransactionType.Receive &&
+                                existing.Status != TransactionStatus.Confirmed && newStatus == TransactionStatus.Confirmed)
+                            {
+                                var balance = await GetOrCreateBalanceAsync(userId, existing.Cryptocurrency, cancellationToken);
+                                balance.BalanceSatoshi += existing.AmountSatoshi;
+                            }
+                            existing.Status = newStatus;
                             existing.Confirmations = tx.Confirmations;
                         }
                     }

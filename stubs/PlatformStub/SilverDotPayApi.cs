@@ -1,6 +1,7 @@
 // Stand-in for the SilverDotPay wallet API, written from WalletService's calls alone: an
 // in-memory ledger per user and cryptocurrency, with no chain behind it. A send is confirmed at
-// once, and coins arrive only through the deposit route.
+// once, and coins arrive only through the deposit route: confirmed, or pending until its confirm
+// route is called. Pending coins are not in the balance.
 using System.Security.Cryptography;
 
 namespace PlatformStub;
@@ -10,7 +11,7 @@ public static class SilverDotPayApi
     public record AddressRequest(string UserId, string Cryptocurrency);
     public record FeeRequest(string Cryptocurrency, long AmountSatoshi);
     public record SendRequest(string UserId, string Cryptocurrency, string ToAddress, long AmountSatoshi);
-    public record DepositRequest(string UserId, string Cryptocurrency, long AmountSatoshi);
+    public record DepositRequest(string UserId, string Cryptocurrency, long AmountSatoshi, int Confirmations = 1);
 
     private record LedgerEntry(
         string UserId, string Cryptocurrency, string TransactionType, long AmountSatoshi, string TransactionHash,
@@ -25,7 +26,7 @@ public static class SilverDotPayApi
         var prices = app.Configuration.GetSection("Prices").Get<Dictionary<string, decimal>>() ?? new();
 
         long Balance(string userId, string crypto) =>
-            ledger.Where(e => e.UserId == userId && e.Cryptocurrency == crypto).Sum(e => e.AmountSatoshi);
+            ledger.Where(e => e.UserId == userId && e.Cryptocurrency == crypto && e.Status == "Confirmed").Sum(e => e.AmountSatoshi);
 
         app.MapPost("/api/wallet/addresses", (AddressRequest request) =>
         {
@@ -64,9 +65,25 @@ public static class SilverDotPayApi
             {
                 addresses.TryGetValue((request.UserId, request.Cryptocurrency), out var to);
                 var entry = new LedgerEntry(request.UserId, request.Cryptocurrency, "Receive", request.AmountSatoshi,
-                    RandomNumberGenerator.GetHexString(64, true), null, to, "Confirmed", 1, DateTime.UtcNow);
+                    RandomNumberGenerator.GetHexString(64, true), null, to,
+                    request.Confirmations > 0 ? "Confirmed" : "Pending", request.Confirmations, DateTime.UtcNow);
                 ledger.Add(entry);
                 return Results.Ok(new { transactionHash = entry.TransactionHash });
+            }
+        });
+
+        app.MapPost("/api/wallet/deposit/{transactionHash}/confirm", (string transactionHash) =>
+        {
+            lock (gate)
+            {
+                var index = ledger.FindIndex(e => e.TransactionHash == transactionHash);
+                if (index < 0)
+                {
+                    return Results.NotFound();
+                }
+
+                ledger[index] = ledger[index] with { Status = "Confirmed", Confirmations = ledger[index].Confirmations + 1 };
+                return Results.Ok();
             }
         });
 

@@ -66,14 +66,22 @@ public sealed class TestHost : IAsyncDisposable
     }
 
     /// <summary>
-    /// Coins reaching a user's wallet from the chain, through the stand-in's deposit route.
+    /// Coins reaching a user's wallet from the chain, through the stand-in's deposit route; with no
+    /// confirmations they stay pending until ConfirmDepositAsync. Returns the transaction hash.
     /// </summary>
-    public static async Task DepositAsync(string userId, Cryptocurrency crypto, long amountSatoshi)
+    public static async Task<string> DepositAsync(string userId, Cryptocurrency crypto, long amountSatoshi, int confirmations = 1)
     {
         using var client = new HttpClient();
         var response = await client.PostAsJsonAsync($"{await StubUrl}/api/wallet/deposit",
-            new { userId, cryptocurrency = crypto.ToString(), amountSatoshi });
+            new { userId, cryptocurrency = crypto.ToString(), amountSatoshi, confirmations });
         response.EnsureSuccessStatusCode();
+        return (await response.Content.ReadFromJsonAsync<Dictionary<string, string>>())!["transactionHash"];
+    }
+
+    public static async Task ConfirmDepositAsync(string transactionHash)
+    {
+        using var client = new HttpClient();
+        (await client.PostAsync($"{await StubUrl}/api/wallet/deposit/{transactionHash}/confirm", null)).EnsureSuccessStatusCode();
     }
 
     /// <summary>

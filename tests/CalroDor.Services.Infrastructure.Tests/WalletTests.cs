@@ -1,3 +1,4 @@
+using Microsoft.EntityFrameworkCore;
 using CalroDor.Services.Core.Enums;
 using CalroDor.Services.Core.Interfaces.Services;
 
@@ -68,6 +69,22 @@ public class WalletTests
     }
 
     [Fact]
+    public async Task Send_IsReportedSentWhenOnlyTheLocalRecordFails()
+    {
+        await using var host = await TestHost.CreateAsync();
+        var wallet = host.Get<IWalletService>();
+        var user = NewUser();
+        await TestHost.DepositAsync(user, Cryptocurrency.Bitcoin, OneBitcoin);
+        await wallet.SyncBalancesAsync(user);
+        await host.NewDb().Database.ExecuteSqlRawAsync("DROP TABLE WalletTransactions");
+
+        var sent = await wallet.SendAsync(user, Cryptocurrency.Bitcoin, "bc1qdest", 0.1m);
+
+        Assert.True(sent.IsSuccess, sent.ErrorMessage);
+        Assert.NotNull(sent.TransactionHash);
+    }
+
+    [Fact]
     public async Task Send_RefusesBadAddressMissingWalletAndShortBalance()
     {
         await using var host = await TestHost.CreateAsync();
@@ -78,6 +95,8 @@ public class WalletTests
         Assert.Equal("Wallet not found", (await wallet.SendAsync(user, Cryptocurrency.Bitcoin, "bc1qdest", 1m)).ErrorMessage);
         await wallet.GetOrCreateBalanceAsync(user, Cryptocurrency.Bitcoin);
         Assert.Equal("Insufficient balance", (await wallet.SendAsync(user, Cryptocurrency.Bitcoin, "bc1qdest", 1m)).ErrorMessage);
+        await wallet.GetOrCreateBalanceAsync(user, Cryptocurrency.Ethereum);
+        Assert.Equal("Insufficient balance", (await wallet.SendAsync(user, Cryptocurrency.Ethereum, "0x" + new string('a', 40), 10m)).ErrorMessage);
         await TestHost.DepositAsync(user, Cryptocurrency.Bitcoin, OneBitcoin);
         await wallet.SyncBalancesAsync(user);
         Assert.Equal("Insufficient funds for amount and fee", (await wallet.SendAsync(user, Cryptocurrency.Bitcoin, "bc1qdest", 1m)).ErrorMessage);
@@ -92,9 +111,10 @@ public class WalletTests
         var user = NewUser();
         await wallet.GetDepositAddressAsync(user, Cryptocurrency.Bitcoin);
         await TestHost.DepositAsync(user, Cryptocurrency.Bitcoin, OneBitcoin * 2);
-        await TestHost.DepositAsync(user, Cryptocurrency.Litecoin, OneBitcoin);
+        var litecoin = await TestHost.DepositAsync(user, Cryptocurrency.Litecoin, OneBitcoin, confirmations: 0);
 
         await wallet.SyncTransactionsAsync(user);
+        await TestHost.ConfirmDepositAsync(litecoin);
         var sent = await wallet.SendAsync(user, Cryptocurrency.Bitcoin, "bc1qdest", 0.5m);
         await wallet.SyncTransactionsAsync(user);
 
@@ -103,6 +123,7 @@ public class WalletTests
         Assert.All(bitcoin, t => Assert.Equal(TransactionStatus.Confirmed, t.Status));
         Assert.Equal(sent.TransactionId, bitcoin[0].Id);
         Assert.Equal(OneBitcoin * 3 / 2, (await wallet.GetBalanceAsync(user, Cryptocurrency.Bitcoin))!.BalanceSatoshi);
+        Assert.Equal(OneBitcoin, (await wallet.GetBalanceAsync(user, Cryptocurrency.Litecoin))!.BalanceSatoshi);
         Assert.Equal(3, (await wallet.GetTransactionsAsync(user)).Count());
         Assert.Equal(bitcoin[1].Id, Assert.Single(await wallet.GetTransactionsAsync(user, Cryptocurrency.Bitcoin, limit: 1, offset: 1)).Id);
     }
@@ -120,16 +141,15 @@ public class WalletTests
     [Theory]
     [InlineData(true)]
     [InlineData(false)]
-    public async Task SilverDotPayFailures_FallBackToPlaceholderAddressDefaultFeeAndPrices(bool serverAnswersWithError)
+    public async Task SilverDotPayFailures_GiveNoAddressAndFallBackToDefaultFeeAndPrices(bool serverAnswersWithError)
     {
         await using var host = await TestHost.CreateAsync(serverAnswersWithError ? $"{await TestHost.StubUrl}/missing" : TestHost.ClosedUrl());
         var wallet = host.Get<IWalletService>();
         var user = NewUser();
 
-        var address = await wallet.GetDepositAddressAsync(user, Cryptocurrency.Litecoin);
-        Assert.Matches("^ltc1q[0-9a-f]{38}$", address);
-        Assert.Null((await wallet.GetBalanceAsync(user, Cryptocurrency.Litecoin))!.DerivationPath);
-        Assert.Equal(0.001m, await wallet.EstimateFeeAsync(Cryptocurrency.Litecoin, address, 1m));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => wallet.GetDepositAddressAsync(user, Cryptocurrency.Litecoin));
+        Assert.Null((await wallet.GetBalanceAsync(user, Cryptocurrency.Litecoin))!.ReceiveAddress);
+        Assert.Equal(0.001m, await wallet.EstimateFeeAsync(Cryptocurrency.Litecoin, "ltc1qdest", 1m));
         Assert.Equal(95_000m, (await wallet.GetCurrentPricesUsdAsync())[Cryptocurrency.Bitcoin]);
     }
 }
