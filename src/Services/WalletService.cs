@@ -181,24 +181,6 @@ public class WalletService : IWalletService
         throw new InvalidOperationException($"SilverDotPay did not provide a {crypto} deposit address");
     }
 
-    private static string GeneratePlaceholderAddress(Cryptocurrency crypto)
-    {
-        return crypto switch
-        {
-            Cryptocurrency.Bitcoin => "bc1q" + GenerateRandomHex(38),
-            Cryptocurrency.Ethereum => "0x" + GenerateRandomHex(40),
-            Cryptocurrency.Litecoin => "ltc1q" + GenerateRandomHex(38),
-            Cryptocurrency.BitcoinCash => "bitcoincash:q" + GenerateRandomHex(41),
-            _ => throw new ArgumentException($"Unknown cryptocurrency: {crypto}")
-        };
-    }
-
-    private static string GenerateRandomHex(int length)
-    {
-        var random = new Random();
-        return new string(Enumerable.Range(0, length).Select(_ => "0123456789abcdef"[random.Next(16)]).ToArray());
-    }
-
     /// <summary>
     /// Sends cryptocurrency via SilverDotPay
     /// </summary>
